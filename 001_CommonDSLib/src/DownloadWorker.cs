@@ -111,7 +111,7 @@ namespace CommonDSLib
             {
                 m_log.Error("Exception: in Download Worker");
                 m_log.Error(e.Message.ToString());
-                logger.logEvnt(xLogger.ErrorType.Error, "Download_Worker", e.Message.ToString());
+                logger.logEvnt(xLogger.ErrorType.error, "Download_Worker", e.Message.ToString());
                 return (int)ResultStatus.LabErrException;
             }
             finally

@@ -197,7 +197,7 @@ namespace CommonDSLib
                                     m_log.Error("There was an error Sending to WebPortal Client: " + webClient.ClientId);
                                     // Output is reset so the sample stays pending and is picked up
                                     // on a later pass.
-                                    rpo.ResetOutput((int)thisHost.device.dev_Id, sid, RReportType.Interim);
+                                    rpo.ResetOutput((int)thisHost.device.dev_id.Get(), sid, RReportType.Interim);
                                     return false;
                                 }
                                 break;
@@ -206,7 +206,7 @@ namespace CommonDSLib
                                     // A sample with no patient is excluded but its output reset,
                                     // so it can be reported again once the worker restarts.
                                     ExcludeInterimSids.Add(new ExcludeSids() { sid = sid, status = WebPortalReportStatus.WPRS_NoPatient });
-                                    rpo.ResetOutput((int)thisHost.device.dev_Id, sid,RReportType.Interim);
+                                    rpo.ResetOutput((int)thisHost.device.dev_id.Get(), sid,RReportType.Interim);
                                 }
                                 break;
                             case WebPortalReportStatus.WPRS_Invoiced:
@@ -284,14 +284,14 @@ namespace CommonDSLib
                             if (!info.Success)
                             {
                                 m_log.Error("There was an error Sending to WebPortal Client: " + webClient.ClientId);
-                                rpo.ResetOutput((int)thisHost.device.dev_Id, sid, RReportType.Final);
+                                rpo.ResetOutput((int)thisHost.device.dev_id.Get(), sid, RReportType.Final);
                                 return false;
                             }
                             break;
                         case WebPortalReportStatus.WPRS_NoPatient:
                             {
                                 ExcludeFinalSids.Add(new ExcludeSids() { sid = sid, status = WebPortalReportStatus.WPRS_NoPatient });
-                                rpo.ResetOutput((int)thisHost.device.dev_Id, sid, RReportType.Final);
+                                rpo.ResetOutput((int)thisHost.device.dev_id.Get(), sid, RReportType.Final);
                             }
                             break;
                         case WebPortalReportStatus.WPRS_Invoiced:

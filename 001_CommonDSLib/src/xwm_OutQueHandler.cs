@@ -82,7 +82,7 @@ namespace CommonDSLib
                                     DSQueue dsq = dsqh.readDSQueue(item.xwm.MessageUid);
                                     if (dsq != null)
                                     {
-                                        dsqh.addDsqExceptionNoRepete(dsq, "Sent to xEngine", DSQStatus.DSQ_Complete);
+                                        dsqh.addDsqExceptionNoRepete(dsq, "Sent to xEngine", DSQStatus.completed);
                                     }
                                     else
                                     {

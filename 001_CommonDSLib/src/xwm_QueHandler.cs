@@ -199,7 +199,7 @@ namespace CommonDSLib
             }
             return true;
         }
-        public bool HandelWireMessage(xwmWebPortalReport xwm_, Guid client)
+        public bool HandleWireMessage(xwmWebPortalReport xwm_, Guid client)
         {
             lock (xClientDS.SyncRoot)
             {
@@ -1290,7 +1290,7 @@ namespace CommonDSLib
         }
         LL IProvideLoggerContext.MaxLogLevel {
             get {
-                return m_params.GetLogLevel (loglevel, LL.MAX);
+                return m_params.GetLogLevel (loglevel, LL.Max);
             }
         }
 

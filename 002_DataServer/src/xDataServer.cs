@@ -401,7 +401,7 @@ public partial class xDataServer : ServiceBase, IProvideLoggerContext, IServerSo
 
          // On Startup, each DSQueue record still Processing is set to Complete
          var dsQueHelp = new DSQueueHelper();
-         dsQueHelp.resetDSQueue(DSQStatus.Processing, DSQStatus.Complete);
+         dsQueHelp.resetDSQueue(DSQStatus.Processing, DSQStatus.completed);
 
          m_log.Info("Checking Registry for Printers and creating where required");
          
@@ -414,7 +414,7 @@ public partial class xDataServer : ServiceBase, IProvideLoggerContext, IServerSo
             // from starting.
             if (String.IsNullOrEmpty(dev.rpd_regname.Get()))
             {
-               m_log.Info("Printer " + dev.device.dev_Name + " has not been initialized");
+               m_log.Info("Printer " + dev.device.dev_name + " has not been initialized");
                allOkay = false;
                continue;
             }

@@ -1,0 +1,46 @@
+using System;
+using System.Data;
+using System.IO;
+using xLabShared;
+using Xunit;
+
+namespace Tests
+{
+   [CollectionDefinition("db", DisableParallelization = true)]
+   public class DbCollection { }
+
+   /// <summary>Points readXML at the test database (XDS_TEST_DB, default xdstest) and loads the schema afresh.</summary>
+   public static class TestDb
+   {
+      public static string Root
+      {
+         get
+         {
+            var dir = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(dir, "xDataServer.sln")))
+               dir = Path.GetDirectoryName(dir);
+            return dir;
+         }
+      }
+
+      public static void Reset()
+      {
+         var x = readXML.Instance;
+         x.server = "localhost"; x.port = "3306"; x.user = "xds"; x.password = "xds"; x.database = "";
+         var name = Environment.GetEnvironmentVariable("XDS_TEST_DB") ?? "xdstest";
+         var schema = File.ReadAllText(Path.Combine(Root, "002_DataServer", "xDataServer.sql"));
+         var db = new MySQLHelper();
+         try
+         {
+            db.Execute($"DROP DATABASE IF EXISTS {name}; CREATE DATABASE {name}; USE {name};");
+            db.Execute(schema);
+         }
+         finally { db.Disconnect(); }
+         x.database = name;
+      }
+
+      public static int Exec(string sql, params object[] args) => DbMap.Execute(sql, args);
+
+      public static DataTable Query(string sql, params object[] args) => DbMap.Table(sql, args);
+   }
+}
