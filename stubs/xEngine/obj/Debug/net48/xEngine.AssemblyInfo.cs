@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("xEngine")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("1.0.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+7cac538f72a0b2d2636f62c388c4fd73d34faa9b")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+a163f8feaceeaeec61f1104f6fbf42c5597f114a")]
 [assembly: System.Reflection.AssemblyProductAttribute("xEngine")]
 [assembly: System.Reflection.AssemblyTitleAttribute("xEngine")]
 [assembly: System.Reflection.AssemblyVersionAttribute("1.0.0.0")]
