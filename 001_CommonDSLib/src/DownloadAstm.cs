@@ -72,7 +72,7 @@ namespace CommonDSLib
          entry.dsq_destdevice.Set(device.dev_guid.Get());
          entry.dsq_sourceUID.Set(GlobalData.Instance.xDSGuid.ToString("B"));
          entry.dsq_dtadd.Set(DateTime.Now);
-         entry.dsq_dtdstry.Set(entry.dsq_dtadd.Get());
+         entry.dsq_dtdstry.Set(entry.dsq_dtadd.Get().AddDays(1));   // kept a day for the engine's status report
          new DSQueueHelper().writeDSQueue(entry);
 
          DbMap.Execute("UPDATE cresults SET cr_dtdwn=@p0 WHERE cr_id IN (" + string.Join(",", pending.Select((r, n) => "@p" + (n + 1))) + ")",
