@@ -101,6 +101,32 @@ namespace Tests
       }
 
       [Fact]
+      public void WithoutTheSettingsFileTheStartStopsBeforeTheDatabase()
+      {
+         var port = FreePort();
+         File.Delete(Settings);
+         File.WriteAllText(Path.Combine(Dir, "DataServer.log"), string.Empty);
+         Start();
+         Assert.False(Accepts(port));
+         Assert.DoesNotContain("Checking access to Database", Log());
+      }
+
+      [Fact]
+      public void LogDSWritesThroughTheLastDsLoggerBuilt()
+      {
+         WriteSettings(FreePort());
+         var first = new System.Collections.Generic.List<string>();
+         var last = new System.Collections.Generic.List<string>();
+         new CommonDSLib.DsLogger(first.Add);
+         new CommonDSLib.DsLogger(last.Add);
+         CommonDSLib.DsLogger.LogDS(CommonDSLib.eDsLogTypeLevels.Report, LL.Info, "a report line");
+         CommonDSLib.DsLogger.LogDS(CommonDSLib.eDsLogTypeLevels.Report, LL.Warning, "a dropped warning");
+         Assert.Empty(first);
+         Assert.Single(last);
+         Assert.Contains("a report line", last[0]);
+      }
+
+      [Fact]
       public void AWrongSwitchPrintsTheUsage()
       {
          var error = new StringWriter();
