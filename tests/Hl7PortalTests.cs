@@ -95,6 +95,7 @@ namespace Tests
       public void HostWorkerQueuesOruAndStampsOutput()
       {
          var g = Seed();
+         TestDb.Exec("UPDATE hosts SET host_attributes=0");
          RunUntil(new HostWorker(new xParamDictionary(), 50)._HostWorker, () => Cell("SELECT COUNT(*) FROM dsqueue") != "0");
          var q = DbMap.QueryOne<DSQueue>("SELECT * FROM dsqueue");
          var msg = xWireMessageBase.Deserialize(kvMessageType.HL7Message, new PacketBuffer(q.dsq_data, 8, false));

@@ -37,7 +37,7 @@ namespace CommonDSLib
                foreach (xDevice device in new xDeviceHelper().readDevicesByType(kvDeviceType.DT_Host))
                {
                   Host host = hh.readHostByGUID(device.dev_guid.Get());
-                  if (host != null && host.host_Auto)
+                  if (host != null && host.host_Auto && (host.host_attributes.Get() & (int)(HostAttributes.WIAFinal | HostAttributes.WIAInterim)) == 0)
                      sendHost(device);
                }
             }

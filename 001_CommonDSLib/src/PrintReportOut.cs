@@ -28,9 +28,9 @@ namespace CommonDSLib
 
       public List<DSQueue> outputReportIntrim(int sid_, eMail email_, RReportType type_, object extra_) => output(sid_, email_.device, type_, true);
 
-      /// <summary>True when no order of the sample waits for review.</summary>
+      /// <summary>True when no verified order of the sample waits for review (unverified ones cannot be reviewed yet).</summary>
       public bool AllOrdersReviewed(int sid_) =>
-         Convert.ToInt32(DbMap.Table("SELECT COUNT(*) FROM orders WHERE o_sid=@p0 AND NOT o_reviewed", sid_).Rows[0][0]) == 0;
+         Convert.ToInt32(DbMap.Table("SELECT COUNT(*) FROM orders WHERE o_sid=@p0 AND o_status='V' AND NOT o_reviewed", sid_).Rows[0][0]) == 0;
 
       public bool getReviewRequired() => SysParms.Instance.getParms(SysParms.Instance.SysReportReview)?.sys_bool.Get() ?? false;
 

@@ -58,7 +58,10 @@ namespace xLabShared
       {
          var result = Connected ? new ApiResult { Success = true } : Connect(1);
          if (!result.Success)
+         {
+            m_log.Error("Web Portal DataServer {0}:{1}: {2}", m_server.xds_host, m_server.xds_port, result.Error);
             return result;
+         }
          try
          {
             // run() connects before it sets xDSGuid, so the login is repeated as the sender.
@@ -77,6 +80,7 @@ namespace xLabShared
             m_client?.Close();
             m_client = null;
             result = new ApiResult { Error = ex.Message };
+            m_log.Error("Web Portal DataServer {0}:{1}: {2}", m_server.xds_host, m_server.xds_port, result.Error);
          }
          return result;
       }
