@@ -36,6 +36,7 @@ namespace CommonDSLib
                var hh = new HostHelper();
                foreach (xDevice device in new xDeviceHelper().readDevicesByType(kvDeviceType.DT_Host))
                {
+                  // Hosts with web-portal output (WIA) are sent by xPortalWorker.
                   Host host = hh.readHostByGUID(device.dev_guid.Get());
                   if (host != null && host.host_Auto && (host.host_attributes.Get() & (int)(HostAttributes.WIAFinal | HostAttributes.WIAInterim)) == 0)
                      sendHost(device);
