@@ -33,7 +33,7 @@ namespace CommonDSLib
       {
          lock (SyncRoot)
          {
-            xClientList = new List<xClientInfo>(xClientList) { new xClientInfo { m_clientGuid = resourceUid } };
+            xClientList = new List<xClientInfo>(xClientList) { new xClientInfo { m_clientGuid = resourceUid, m_log = log } };
          }
          log?.Debug("Client opened, ResourceID: " + resourceUid);
       }

@@ -17,12 +17,13 @@ namespace CommonDSLib
       public bool offLine;
       public List<xDevice> devices = new List<xDevice>();
       public xParseState m_ps = new xParseState();
+      internal Logger m_log;
       private Timer m_timer;
 
       public void createTimer()
       {
          stopTimer();
-         m_timer = new Timer(_ => offLine = true, null, Timeout.Infinite, Timeout.Infinite);
+         m_timer = new Timer(_ => { offLine = true; m_log?.Info("Client offline (no heartbeat): " + name); }, null, Timeout.Infinite, Timeout.Infinite);
       }
 
       /// <summary>(Re)starts the countdown of heartBeat ms.</summary>

@@ -71,7 +71,6 @@ namespace CommonDSLib
                                 // vmMutex.Value is set before the write so the next pass cannot
                                 // send a second message.
                                 vmMutex.Value = item;
-                                m_connector.AsyncWrite(ci.m_clientGuid, Guid.NewGuid(), pb);
                                 // The dynamic cast picks the overload by the message's runtime
                                 // type. A type without an overload throws a runtime binder
                                 // exception, which this loop does not catch.
@@ -89,6 +88,9 @@ namespace CommonDSLib
                                         m_log.Error($"Unable to read DSQueue for UID: {item.xwm.MessageUid}");
                                     }
                                 }
+                                // Written after the row is marked, so that an engine's quick status
+                                // report is not overwritten by the mark.
+                                m_connector.AsyncWrite(ci.m_clientGuid, Guid.NewGuid(), pb);
                             }
                         }
                     }

@@ -14,7 +14,7 @@ namespace xEngineClient
    /// Logs in as an engine, registers its devices, sends what it is asked, keeps a heartbeat and prints each frame it receives.
    /// xEngineClient --host H --port P --engine {guid} --name N --heartbeat S [--ack] --device {guid}:type:Alias:Desc ...
    ///   [--device-uid {guid}] [--results f.astm] [--order f.hl7] [--adt f.hl7] [--portal-order f.hl7] [--webportal f]
-   ///   [--status {msguid} --code Info|Warning|Error [--phone N] [--message text]] [--auto-status] [--wait S] [--no-heartbeat]
+   ///   [--status {msguid} [--phone N]] [--code Info|Warning|Error] [--message text] [--auto-status] [--wait S] [--no-heartbeat]
    /// </summary>
    public static class Program
    {
@@ -68,13 +68,7 @@ namespace xEngineClient
          SendFile<xwmWebPortalReport>("webportal", device);
          if (Has("status"))
          {
-            var report = new xwmStatusReport
-            {
-               RefMessageUid = Guid.Parse(Arg("status")),
-               StatusCode = (kvStatusCode)Enum.Parse(typeof(kvStatusCode), Arg("code", "Info")),
-               StatusMessage = Arg("message", string.Empty),
-               SourceDeviceUid = device,
-            };
+            var report = Report(Guid.Parse(Arg("status")), device);
             if (Has("phone"))
                report.Params.Add("phone_number", Arg("phone"));
             Send(report);
@@ -97,6 +91,15 @@ namespace xEngineClient
          if (Has(name))
             Send(new T { SourceDeviceUid = device, BinaryBlob = File.ReadAllBytes(Arg(name)) });
       }
+
+      /// <summary>A status report of message uid from device, with --code and --message.</summary>
+      private static xwmStatusReport Report(Guid uid, Guid device) => new xwmStatusReport
+      {
+         RefMessageUid = uid,
+         StatusCode = (kvStatusCode)Enum.Parse(typeof(kvStatusCode), Arg("code", "Info")),
+         StatusMessage = Arg("message", string.Empty),
+         SourceDeviceUid = device,
+      };
 
       private static void Send(xWireMessageBase msg)
       {
@@ -152,7 +155,7 @@ namespace xEngineClient
          Console.WriteLine(text);
          if (Has("auto-status") && (msg is xwmOrder || msg is xwmResults || msg is xwmFax))
          {
-            var report = new xwmStatusReport { RefMessageUid = msg.MessageUid, StatusCode = kvStatusCode.Info, SourceDeviceUid = msg.RecipientEntityUid };
+            var report = Report(msg.MessageUid, msg.RecipientEntityUid);
             if (msg is xwmFax sent)
                report.Params.Add("phone_number", sent.PhoneNumber?.PhoneNumber);
             Send(report);
