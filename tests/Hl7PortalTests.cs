@@ -28,18 +28,6 @@ namespace Tests
       static byte[] Hl7(params string[] segs) => Encoding.UTF8.GetBytes(string.Join("\r", segs));
       static string Cell(string sql) => TestDb.Query(sql).Rows[0][0].ToString();
 
-      /// <summary>Runs a worker loop until done() (at most 10 s).</summary>
-      static void RunUntil(Action<ManualResetEvent> loop, Func<bool> done)
-      {
-         var stop = new ManualResetEvent(false);
-         var t = new Thread(() => loop(stop)) { IsBackground = true };
-         t.Start();
-         for (int i = 0; i < 200 && !done(); i++)
-            Thread.Sleep(50);
-         stop.Set();
-         t.Join();
-      }
-
       [Fact]
       public void OrmCreatesPatientSampleAndOrdersSkippingUnknownTest()
       {
@@ -96,7 +84,7 @@ namespace Tests
       {
          var g = Seed();
          TestDb.Exec("UPDATE hosts SET host_attributes=0");
-         RunUntil(new HostWorker(new xParamDictionary(), 50)._HostWorker, () => Cell("SELECT COUNT(*) FROM dsqueue") != "0");
+         TestDb.RunUntil(new HostWorker(new xParamDictionary(), 50)._HostWorker, () => Cell("SELECT COUNT(*) FROM dsqueue") != "0");
          var q = DbMap.QueryOne<DSQueue>("SELECT * FROM dsqueue");
          var msg = xWireMessageBase.Deserialize(kvMessageType.HL7Message, new PacketBuffer(q.dsq_data, 8, false));
          var oru = Encoding.UTF8.GetString(msg.BinaryBlob);
@@ -137,7 +125,7 @@ namespace Tests
          wpds.Start();
          GlobalData.Instance.xWpDsClient = Client(((IPEndPoint)wpds.LocalEndpoint).Port);
          List<string> frames = null;
-         RunUntil(new xPortalWorker(new xParamDictionary(), 50)._xPortalWorker, () => (frames = Frames(wpds, 3)) != null);
+         TestDb.RunUntil(new xPortalWorker(new xParamDictionary(), 50)._xPortalWorker, () => (frames = Frames(wpds, 3)) != null);
          wpds.Stop();
          Assert.StartsWith("xwmLogin:", frames[0]);
          Assert.StartsWith("xwmWebPortalReport:FINAL", frames[1]);
@@ -167,12 +155,12 @@ namespace Tests
          GlobalData.Instance.xWpDsClient = Client(port);
          var worker = new xPortalWorker(new xParamDictionary(), 50);
          var until = DateTime.Now.AddSeconds(1);
-         RunUntil(worker._xPortalWorker, () => DateTime.Now > until);
+         TestDb.RunUntil(worker._xPortalWorker, () => DateTime.Now > until);
          Assert.Equal("1", Cell("SELECT COUNT(*) FROM soutlist WHERE so_dt < '2000-01-01'"));
          wpds = new TcpListener(IPAddress.Loopback, port);
          wpds.Start();
          List<string> frames = null;
-         RunUntil(worker._xPortalWorker, () => (frames = Frames(wpds, 2)) != null);
+         TestDb.RunUntil(worker._xPortalWorker, () => (frames = Frames(wpds, 2)) != null);
          wpds.Stop();
          Assert.StartsWith("xwmWebPortalReport:FINAL", frames[1]);
       }

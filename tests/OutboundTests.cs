@@ -66,16 +66,6 @@ namespace Tests
 
       private static DSQueue Read(DSQueue q) => DbMap.QueryOne<DSQueue>("SELECT * FROM dsqueue WHERE dsq_id=@p0", q.dsq_id);
 
-      /// <summary>Runs a worker loop on its thread until done() or ms have passed.</summary>
-      private static void Run(Action<ManualResetEvent> proc, Func<bool> done, int ms = 5000)
-      {
-         var t = ThreadProcImpl.CreateThread(proc);
-         for (var until = DateTime.Now.AddMilliseconds(ms); !done() && DateTime.Now < until;)
-            Thread.Sleep(20);
-         t.Stop();
-         t.WaitForExit(2000);
-      }
-
       private static DSQueueHandler Handler() => new DSQueueHandler(new xParamDictionary(), 20);
 
       [Fact]
@@ -83,7 +73,7 @@ namespace Tests
       {
          LogIn();
          var q = Row(Device(kvDeviceType.astm, m_engine), DSQMessageType.Cup);
-         Run(Handler().callBack, () => Read(q).dsq_status == DSQStatus.QueuedWaiting);
+         TestDb.RunUntil(Handler().callBack, () => Read(q).dsq_status == DSQStatus.QueuedWaiting);
          Assert.Equal("Queued Waiting for xEngine", Read(q).dsq_exceptions.Get());
          var item = xClientDS.m_wireMsgOutQue.Peek();
          Assert.IsType<xwmOrder>(item.xwm);
@@ -98,7 +88,7 @@ namespace Tests
          var d = Device(kvDeviceType.hl7_notify, m_engine);
          foreach (var status in new[] { "new", "Validation" })
             DbMap.Insert(new faxque { fax_destdevice = d.dev_guid.Get(), fax_messageUid = Guid.NewGuid().ToString("B"), fax_phone = "5551234", fax_status = status, fax_data = new byte[] { 1 } }, "faxque", "fax_id");
-         Run(Handler().callBack, () => new faxque().ReadAll("Queued", new DSQueueLimit { limit = 5 }, true).Count == 2);
+         TestDb.RunUntil(Handler().callBack, () => new faxque().ReadAll("Queued", new DSQueueLimit { limit = 5 }, true).Count == 2);
          Assert.Equal(2, new faxque().ReadAll("Queued", new DSQueueLimit { limit = 5 }, true).Count(f => f.fax_message == "Queued"));
          var fax = Assert.IsType<xwmFax>(xClientDS.m_wireMsgOutQue.Peek().xwm);
          Assert.Equal("5551234", fax.PhoneNumber.PhoneNumber);
@@ -108,7 +98,7 @@ namespace Tests
       public void WithNoClientOnlineRowsStay()
       {
          var q = Row(Device(kvDeviceType.astm, m_engine), DSQMessageType.Cup);
-         Run(Handler().callBack, () => false, 300);
+         TestDb.RunUntil(Handler().callBack, () => false, 300);
          Assert.Equal(DSQStatus.hold, Read(q).dsq_status);
          Assert.Null(Read(q).dsq_exceptions.Get());
          Assert.True(xClientDS.m_wireMsgOutQue.isEmpty);
@@ -121,7 +111,7 @@ namespace Tests
          var parentOut = Row(Device(kvDeviceType.astm, Guid.NewGuid()), DSQMessageType.Cup);
          var notRegistered = Row(Device(kvDeviceType.astm, m_engine, registered: false), DSQMessageType.Cup);
          var unknown = Row(Device(kvDeviceType.astm, m_engine), DSQMessageType.resultsin);
-         Run(Handler().callBack, () => Read(unknown).dsq_status == DSQStatus.EightBitFlag1);
+         TestDb.RunUntil(Handler().callBack, () => Read(unknown).dsq_status == DSQStatus.EightBitFlag1);
          Assert.Equal("Unknown Message Type: resultsin", Read(unknown).dsq_exceptions.Get());
          Assert.Equal("Device Parent not logged in", Read(parentOut).dsq_exceptions.Get());
          Assert.Equal("Device not registered", Read(notRegistered).dsq_exceptions.Get());
@@ -137,8 +127,8 @@ namespace Tests
             + "INSERT INTO patients (pt_id, pt_lname, pt_fname, pt_sex) VALUES (1, 'Doe', 'Jane', 'F'); INSERT INTO visits (v_idx, v_id, v_pid) VALUES (1, 'V1', 1); INSERT INTO samples (s_id, s_pid, s_vid, s_accno) VALUES (1, 1, 1, 'A1');"
             + "INSERT INTO cups (cup_idx, cup_id, cup_sid, cup_wid, cup_instrument) VALUES (1, 'C1', 1, 1, 1); INSERT INTO resultequates (re_instid, icode, rsid) VALUES (1, 'GLU', 7);"
             + "INSERT INTO cresults (cr_cup, cr_rsid, cr_rstatus) VALUES (1, 7, 'C'), (1, 8, 'F');", d.dev_guid.Get(), (int)SystemType.Bs1200);
-         Run(new DownloadWorker(new xParamDictionary(), 20)._DownloadWorker, () => TestDb.Query("SELECT * FROM dsqueue").Rows.Count > 0);
-         Run(new DownloadWorker(new xParamDictionary(), 20)._DownloadWorker, () => false, 300);
+         TestDb.RunUntil(new DownloadWorker(new xParamDictionary(), 20)._DownloadWorker, () => TestDb.Query("SELECT * FROM dsqueue").Rows.Count > 0);
+         TestDb.RunUntil(new DownloadWorker(new xParamDictionary(), 20)._DownloadWorker, () => false, 300);
          var q = Assert.Single(DbMap.Query<DSQueue>("SELECT * FROM dsqueue"));
          Assert.Equal((DSQMessageType.Cup, DSQDataType.xWire, DSQStatus.hold, d.dev_guid.Get()), (q.dsq_messagetype, q.dsq_datatype, q.dsq_status, q.dsq_destdevice.Get()));
          var order = Assert.IsType<xwmOrder>(xWireMessageBase.Deserialize(kvMessageType.Cup, new PacketBuffer(q.dsq_data, (int)cupOffset.off_xml, false)));
@@ -157,7 +147,7 @@ namespace Tests
          var old = Row(d, DSQMessageType.Cup, DSQStatus.completed, -1);
          Row(d, DSQMessageType.Cup, DSQStatus.completed, 1);
          Row(d, DSQMessageType.Cup, DSQStatus.hold, -1);
-         Run(new queWorker(m_log, 20)._queWorker, () => Read(old) == null);
+         TestDb.RunUntil(new queWorker(m_log, 20)._queWorker, () => Read(old) == null);
          Assert.Equal(2, TestDb.Query("SELECT * FROM dsqueue").Rows.Count);
       }
    }

@@ -36,23 +36,6 @@ namespace Tests
          TestDb.Exec(interim ? "INSERT INTO ooutlist (oo_oid, oo_devid, oo_address) VALUES (1,1,@p0)" : "INSERT INTO soutlist (so_sid, so_devid, so_address) VALUES (1,1,@p0)", address);
       }
 
-      static void WaitFor(Func<bool> done, int tries = 200)
-      {
-         for (int i = 0; i < tries && !done(); i++)
-            Thread.Sleep(50);
-      }
-
-      /// <summary>Runs a worker's loop until done() or tries * 50 ms, then stops it.</summary>
-      static void RunUntil(Action<ManualResetEvent> loop, Func<bool> done, int tries = 200)
-      {
-         var stop = new ManualResetEvent(false);
-         var t = new Thread(() => loop(stop));
-         t.Start();
-         WaitFor(done, tries);
-         stop.Set();
-         t.Join();
-      }
-
       static int Count(string sql) => Convert.ToInt32(TestDb.Query(sql).Rows[0][0]);
 
       /// <summary>Sends one row through a connector whose settings name port; returns the row once the connector is done with it.</summary>
@@ -63,7 +46,7 @@ namespace Tests
          File.WriteAllText(Settings, $"<xDataServer><ds><smtp_server>127.0.0.1</smtp_server><smtp_port>{port}</smtp_port></ds></xDataServer>");
          try { new eMailConnector(new Logger(this)).Add(q); }
          finally { if (old == null) File.Delete(Settings); else File.WriteAllText(Settings, old); }
-         WaitFor(() => Count("SELECT COUNT(*) FROM dsqueue WHERE dsq_status<>" + (int)DSQStatus.hold) == 1);
+         TestDb.WaitFor(() => Count("SELECT COUNT(*) FROM dsqueue WHERE dsq_status<>" + (int)DSQStatus.hold) == 1);
          return new DSQueueHelper().readDSQueue(Guid.Parse(q.dsq_uid.Get()));
       }
 
@@ -94,7 +77,7 @@ namespace Tests
       {
          Seed(kvDeviceType.unknown, "doc@lab.test");
          TestDb.Exec("INSERT INTO email (email_devid, email_auto, email_attributes, email_dt) VALUES (1,1,3,'2000-01-01')");
-         RunUntil(new EmailWorker(new xParamDictionary(), 50)._EmailWorker, () => Count("SELECT COUNT(*) FROM dsqueue") > 0);
+         TestDb.RunUntil(new EmailWorker(new xParamDictionary(), 50)._EmailWorker, () => Count("SELECT COUNT(*) FROM dsqueue") > 0);
          var q = DbMap.QueryOne<DSQueue>("SELECT * FROM dsqueue");
          Assert.Equal(DSQMessageType.Email, q.dsq_messagetype);
 
@@ -135,7 +118,7 @@ namespace Tests
          var spool = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "TorsaLor", "xDataServer", "spool", "TestPrinter");
          if (Directory.Exists(spool))
             Directory.Delete(spool, true);
-         RunUntil(new ReportWorker(new xParamDictionary(), 50)._ReportWorker, () => Directory.Exists(spool) && Directory.GetFiles(spool).Length > 0);
+         TestDb.RunUntil(new ReportWorker(new xParamDictionary(), 50)._ReportWorker, () => Directory.Exists(spool) && Directory.GetFiles(spool).Length > 0);
          var text = File.ReadAllText(Directory.GetFiles(spool).Single());
          Assert.Contains("FINAL REPORT (PRINT)", text);
          Assert.Contains("DOE", text);
@@ -145,7 +128,7 @@ namespace Tests
       public void FaxWorker_InterimReportBecomesNewFax()
       {
          Seed(kvDeviceType.hl7_notify, "5551234", "U", true);
-         RunUntil(new FaxWorker(new xParamDictionary(), 50)._FaxWorker, () => Count("SELECT COUNT(*) FROM faxque") > 0);
+         TestDb.RunUntil(new FaxWorker(new xParamDictionary(), 50)._FaxWorker, () => Count("SELECT COUNT(*) FROM faxque") > 0);
          var fax = TestDb.Query("SELECT * FROM faxque").Rows[0];
          Assert.Equal("new", fax["fax_status"]);
          Assert.Equal("5551234", fax["fax_phone"]);
@@ -159,11 +142,11 @@ namespace Tests
          TestDb.Exec("INSERT INTO email (email_devid, email_auto, email_attributes, email_dt) VALUES (1,1,1,'2000-01-01')");
          TestDb.Exec("INSERT INTO sysparms (sys_name, sys_bool) VALUES ('SysReportReview',1)");
          var worker = new EmailWorker(new xParamDictionary(), 50);
-         RunUntil(worker._EmailWorker, () => false, 8);
+         TestDb.RunUntil(worker._EmailWorker, () => false, 400);
          Assert.Equal(0, Count("SELECT COUNT(*) FROM dsqueue"));
          TestDb.Exec("UPDATE samples SET s_reviewed=1");
          TestDb.Exec("UPDATE orders SET o_reviewed=1");
-         RunUntil(worker._EmailWorker, () => Count("SELECT COUNT(*) FROM dsqueue") > 0);
+         TestDb.RunUntil(worker._EmailWorker, () => Count("SELECT COUNT(*) FROM dsqueue") > 0);
          Assert.Equal(1, Count("SELECT COUNT(*) FROM dsqueue"));
       }
 

@@ -1,6 +1,8 @@
 using System;
 using System.Data;
 using System.IO;
+using System.Threading;
+using xEngine.Framework;
 using xLabShared;
 using Xunit;
 
@@ -42,5 +44,21 @@ namespace Tests
       public static int Exec(string sql, params object[] args) => DbMap.Execute(sql, args);
 
       public static DataTable Query(string sql, params object[] args) => DbMap.Table(sql, args);
+
+      /// <summary>Waits until done() or ms have passed.</summary>
+      public static void WaitFor(Func<bool> done, int ms = 10000)
+      {
+         for (var until = DateTime.Now.AddMilliseconds(ms); !done() && DateTime.Now < until;)
+            Thread.Sleep(20);
+      }
+
+      /// <summary>Runs a worker loop on its own thread until done() or ms have passed, then stops it.</summary>
+      public static void RunUntil(Action<ManualResetEvent> loop, Func<bool> done, int ms = 10000)
+      {
+         var t = ThreadProcImpl.CreateThread(loop);
+         WaitFor(done, ms);
+         t.Stop();
+         t.WaitForExit(-1);
+      }
    }
 }
