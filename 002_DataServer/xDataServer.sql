@@ -1,4 +1,4 @@
--- Area B1: result dictionary, calculations, locking and QC.
+-- Result dictionary, calculations, locking and QC
 CREATE TABLE IF NOT EXISTS resultstatic (
    rs_id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
    rs_code VARCHAR(20),
@@ -69,7 +69,7 @@ CREATE TABLE IF NOT EXISTS qccresults (
    qccr_sd VARCHAR(20),
    qccr_wg VARCHAR(100)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
--- area B2: lab data
+-- Lab data: patients, visits, samples, orders, cups and results
 CREATE TABLE IF NOT EXISTS patients (
   pt_id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
   pt_mrn VARCHAR(64), pt_lname VARCHAR(64), pt_fname VARCHAR(64), pt_mi VARCHAR(8),
@@ -85,7 +85,7 @@ CREATE TABLE IF NOT EXISTS samples (
   s_pid INT, s_vid INT, s_accno VARCHAR(64), s_status VARCHAR(4),
   s_dtcollected DATETIME DEFAULT '0001-01-01 00:00:00', s_dtreceived DATETIME DEFAULT '0001-01-01 00:00:00',
   s_dtordered DATETIME DEFAULT '0001-01-01 00:00:00', s_dtcreate DATETIME DEFAULT '0001-01-01 00:00:00',
-  s_reviewed TINYINT(1) DEFAULT 0, s_orderlocation INT
+  s_reviewed TINYINT(1) DEFAULT 0, s_orderlocation INT, s_invoiced TINYINT(1) NOT NULL DEFAULT 0
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
 CREATE TABLE IF NOT EXISTS orders (
   o_id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
@@ -101,7 +101,7 @@ CREATE TABLE IF NOT EXISTS cresults (
   cr_dtdwn DATETIME DEFAULT '0001-01-01 00:00:00',
   cr_raw VARCHAR(255), cr_comment TEXT, cr_resflag VARCHAR(8), cr_refrng VARCHAR(64), cr_units VARCHAR(32)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
--- r_type is not stored: it is read as resultstatic.rs_type (area B1)
+-- r_type is not stored: it is read as resultstatic.rs_type
 CREATE TABLE IF NOT EXISTS results (
   r_id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
   r_sid INT, r_oid INT, r_rsid INT, r_raw TEXT, r_status VARCHAR(4),
@@ -156,7 +156,7 @@ CREATE TABLE IF NOT EXISTS eventlog (
   ev_id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
   ev_dt DATETIME DEFAULT '0001-01-01 00:00:00', ev_type INT, ev_source VARCHAR(64), ev_title VARCHAR(255), ev_message TEXT
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
--- area C: outbound queue, faxes, devices, report printers
+-- Outbound queue, faxes, devices, report printers
 CREATE TABLE IF NOT EXISTS dsqueue (
   dsq_id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
   dsq_uid VARCHAR(38) NULL,
@@ -204,7 +204,7 @@ CREATE TABLE IF NOT EXISTS reportprinters (
   rpd_regvalue VARCHAR(255) NULL,
   rpd_regset TINYINT(1) NOT NULL DEFAULT 0
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
--- area D (reports): e-mail settings, system parameters, report output lists
+-- Reports: e-mail settings, system parameters, report output lists
 CREATE TABLE IF NOT EXISTS email (
    email_devid INT NOT NULL PRIMARY KEY,
    email_auto TINYINT(1) NOT NULL DEFAULT 0,
@@ -235,9 +235,7 @@ CREATE TABLE IF NOT EXISTS ooutlist (
    KEY (oo_oid), KEY (oo_devid)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
 
--- area D needs one column on B2's samples table: the web-portal report skips invoiced samples
-ALTER TABLE samples ADD COLUMN IF NOT EXISTS s_invoiced TINYINT(1) NOT NULL DEFAULT 0;
--- area E: HL7 and web portal
+-- HL7 and web portal
 CREATE TABLE IF NOT EXISTS paramsys (
   ps_name VARCHAR(64) NOT NULL PRIMARY KEY,
   ps_value VARCHAR(255) NOT NULL DEFAULT ''

@@ -89,6 +89,30 @@ namespace Tests
       }
 
       [Fact]
+      public void TheInteractiveWindowShowsTheStartsLinesAndTakesNoLineOnceClosed()
+      {
+         TestDb.Reset();
+         var port = FreePort();
+         WriteSettings(port);
+         File.WriteAllText(AppId, Guid.NewGuid().ToString("B"));
+         var ds = new xDataServer(new string[0], new CommandLineOptions(), false);
+         typeof(xDataServer).GetMethod("OnStart", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(ds, new object[] { new string[0] });
+         var form = (xEngine.Framework.UI.frmInteractiveMain)typeof(xDataServer).GetField("InteractiveMainForm", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(ds);
+         var shown = string.Empty;
+         form.Shown += (s, e) => { shown = form.Controls[0].Text; form.Close(); };
+         form.ShowDialog();
+         typeof(xDataServer).GetMethod("OnStop", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(ds, null);
+         Assert.Contains("dsport - " + port, shown);
+
+         var log = (Logger)typeof(xDataServer).GetField("m_log", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(ds);
+         Exception thrown = null;
+         var other = new System.Threading.Thread(() => { try { log.Error("after the window"); } catch (Exception except_) { thrown = except_; } });
+         other.Start();
+         other.Join();
+         Assert.Null(thrown);
+      }
+
+      [Fact]
       public void AnApplicationIdThatIsNotAGuidEndsTheStartBeforeTheSocket()
       {
          TestDb.Reset();

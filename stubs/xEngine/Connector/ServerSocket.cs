@@ -67,6 +67,7 @@ namespace xEngine.Connector.ServerSocket
             {
                TcpClient client;
                try { client = m_listener.AcceptTcpClient(); }
+               catch (ThreadAbortException) { return; }
                catch (Exception except_) { m_log?.Error("Accept ended: " + except_.Message); return; }
                if (parameters.m_limit >= 0 && m_clients.Count >= parameters.m_limit)
                {

@@ -21,7 +21,9 @@ namespace xEngine.Framework.UI
       {
          if (InvokeRequired)
          {
-            BeginInvoke(new Action<string>(OnMessageLogged), message);
+            // Once the window has closed it has no handle: the line stays in the log file only.
+            try { BeginInvoke(new Action<string>(OnMessageLogged), message); }
+            catch (InvalidOperationException) { }
             return;
          }
          lock (m_lines)
