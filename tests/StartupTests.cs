@@ -1,9 +1,11 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Windows.Forms;
 using DataServer;
 using xEngine.Framework;
 using Xunit;
@@ -97,7 +99,7 @@ namespace Tests
          File.WriteAllText(AppId, Guid.NewGuid().ToString("B"));
          var ds = new xDataServer(new string[0], new CommandLineOptions(), false);
          typeof(xDataServer).GetMethod("OnStart", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(ds, new object[] { new string[0] });
-         var form = (xEngine.Framework.UI.frmInteractiveMain)typeof(xDataServer).GetField("InteractiveMainForm", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(ds);
+         var form = (Form)typeof(xDataServer).GetField("InteractiveMainForm", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(ds);
          var shown = string.Empty;
          form.Shown += (s, e) => { shown = form.Controls[0].Text; form.Close(); };
          form.ShowDialog();
@@ -130,7 +132,11 @@ namespace Tests
          var port = FreePort();
          File.Delete(Settings);
          File.WriteAllText(Path.Combine(Dir, "DataServer.log"), string.Empty);
-         Start();
+         // Under Xvfb the start's message box shows and waits: close it once it is up.
+         EventHandler close = (s, e) => Application.OpenForms.Cast<Form>().ToList().ForEach(f => f.Close());
+         Application.Idle += close;
+         try { Start(); }
+         finally { Application.Idle -= close; }
          Assert.False(Accepts(port));
          Assert.DoesNotContain("Checking access to Database", Log());
       }
