@@ -52,9 +52,9 @@ namespace Tests
 <download_period>200</download_period><email_period>200</email_period><report_period>200</report_period><fax_period>200</fax_period>
 <que_period>200</que_period></ds><db><server>localhost</server><port>{dbPort}</port><database>xdstest</database><user>xds</user><password>xds</password></db></xDataServer>");
 
-      static xDataServer Start()
+      static xDataServer Start(bool fService = true)
       {
-         var ds = new xDataServer(new string[0], new CommandLineOptions(), true);
+         var ds = new xDataServer(new string[0], new CommandLineOptions(), fService);
          typeof(xDataServer).GetMethod("OnStart", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(ds, new object[] { new string[0] });
          return ds;
       }
@@ -97,8 +97,7 @@ namespace Tests
          var port = FreePort();
          WriteSettings(port);
          File.WriteAllText(AppId, Guid.NewGuid().ToString("B"));
-         var ds = new xDataServer(new string[0], new CommandLineOptions(), false);
-         typeof(xDataServer).GetMethod("OnStart", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(ds, new object[] { new string[0] });
+         var ds = Start(false);
          var form = (Form)typeof(xDataServer).GetField("InteractiveMainForm", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(ds);
          var shown = string.Empty;
          form.Shown += (s, e) => { shown = form.Controls[0].Text; form.Close(); };
