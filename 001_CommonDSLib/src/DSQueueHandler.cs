@@ -43,7 +43,7 @@ namespace CommonDSLib
             {
                 // The exit event also acts as the delay between passes, so stopping waits at most
                 // one Timeout.
-                if (exitEvent_.WaitOne(Timeout))
+                if (exitEvent_.WaitOne(Timeout) || _shouldStop.WaitOne(0))
                     break;
                 else
                 {
@@ -71,7 +71,7 @@ namespace CommonDSLib
         /// <summary>
         /// Reads queue entries one at a time (limit 1) and moves the offset past each entry that
         /// cannot be sent yet. It returns the first entry with a built message, or null when the
-        /// queue is exhausted, an e-mail was handed off, or anything threw.
+        /// queue is exhausted, an e-mail was handed off, or anything threw (logged).
         /// </summary>
         private DSQueue findQueEntry(out xWireMessageBase xwm)
         {
@@ -212,11 +212,18 @@ namespace CommonDSLib
                                 continue;
                         }
                     }//if (rtVal.dsq_datatype == DSQDataType.xWire)
+                    else
+                    {
+                        // No message is built for other data types; step past so they do not block later entries.
+                        dsql.offset++;
+                        continue;
+                    }
                     break;
                 }//while (true)
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                m_log.Error("DSQueue Handler Thread: Error reading entry: " + e.Message);
                 rtVal = null;
             }
             finally
@@ -270,8 +277,7 @@ namespace CommonDSLib
         }
 
         /// <summary>
-        /// Sends up to five "new" faxes per batch. The destination client is taken from the first
-        /// fax in the batch and used for all of them.
+        /// Sends up to five "new" faxes per batch, each to the client of its own destination device.
         /// </summary>
         private void doFaxWork()
         {
@@ -286,16 +292,20 @@ namespace CommonDSLib
             if (que.Count == 0)
                 return;
 
-            xDevice device = dh.readDeviceByGuid(que[0].fax_destdevice);
-            Guid.TryParse(device.dev_parent.Get(), out ppGuid);
-            cInfo = xClientDS.GetClientInfo(ppGuid);
-
-            // With no online client, the faxes stay "new" and are tried again on the next pass.
-            if (cInfo == null)
-                return;
-
             foreach (faxque f in que)
             {
+                xDevice device = dh.readDeviceByGuid(f.fax_destdevice);
+                Guid.TryParse(device.dev_parent.Get(), out ppGuid);
+                cInfo = xClientDS.GetClientInfo(ppGuid);
+
+                // With no online client, the fax stays "new" and is tried again on the next pass;
+                // the second read below starts past it.
+                if (cInfo == null)
+                {
+                    dsqLimit.offset++;
+                    continue;
+                }
+
                 xwmFax fwm = new xwmFax
                 {
                     MessageUid = Guid.Parse(f.fax_messageUid),
@@ -318,18 +328,20 @@ namespace CommonDSLib
                 f.Update(f);
             }//foreach (faxque f in que)
             // Marking the first batch "Queued" takes it out of the "new" read, so this second read
-            // gets the next five. The second batch does not check cInfo for null.
+            // gets the next five, past any that are still waiting for their client.
             que = faxq.ReadAll("new", dsqLimit, true);
 
             if (que.Count == 0)
                 return;
 
-            device = dh.readDeviceByGuid(que[0].fax_destdevice);
-            Guid.TryParse(device.dev_parent.Get(), out ppGuid);
-            cInfo = xClientDS.GetClientInfo(ppGuid);
-
             foreach (faxque f in que)     //for completeness
             {
+                xDevice device = dh.readDeviceByGuid(f.fax_destdevice);
+                Guid.TryParse(device.dev_parent.Get(), out ppGuid);
+                cInfo = xClientDS.GetClientInfo(ppGuid);
+                if (cInfo == null)
+                    continue;
+
                 xwmFax fwm = new xwmFax
                 {
                     MessageUid = Guid.Parse(f.fax_messageUid),
@@ -343,16 +355,18 @@ namespace CommonDSLib
                 };
                 WireMessageOut xwo = new WireMessageOut(cInfo, fwm);
                 xClientDS.m_wireMsgOutQue.Add(xwo);
-                // This overwrites any earlier fax_message, unlike the first batch.
-                f.fax_message = "Queued";
+                if (f.fax_message == string.Empty)
+                    f.fax_message = "Queued";
+                else
+                    f.fax_message = f.fax_message + "\nQueued";
                 f.fax_status = "Queued";
                 f.Update(f);
             }//foreach (faxque f in que)
         }//private void doFaxWork()
 
         /// <summary>
-        /// Sends up to five faxes in "Validation" status, all to the client of the first one, and
-        /// marks them Queued. cInfo is not null-checked here.
+        /// Sends up to five faxes in "Validation" status, each to the client of its own device, and
+        /// marks them Queued. One whose client is not logged on stays in Validation.
         /// </summary>
         private void doFaxValidationWork()
         {
@@ -367,12 +381,14 @@ namespace CommonDSLib
             if (que.Count == 0)
                 return;
 
-            xDevice device = dh.readDeviceByGuid(que[0].fax_destdevice);
-            Guid.TryParse(device.dev_parent.Get(), out ppGuid);
-            cInfo = xClientDS.GetClientInfo(ppGuid);
-
             foreach (faxque f in que)
             {
+                xDevice device = dh.readDeviceByGuid(f.fax_destdevice);
+                Guid.TryParse(device.dev_parent.Get(), out ppGuid);
+                cInfo = xClientDS.GetClientInfo(ppGuid);
+                if (cInfo == null)
+                    continue;
+
                 xwmFax fwm = new xwmFax
                 {
                     MessageUid = Guid.Parse(f.fax_messageUid),

@@ -33,6 +33,7 @@ namespace CommonDSLib
     {
         public static Logger m_dslog;
         private static xParamDictionary m_params = new xParamDictionary();
+        [ThreadStatic]
         private static string m_logLevel;
 
         #region custom log level

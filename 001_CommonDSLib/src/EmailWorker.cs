@@ -189,7 +189,7 @@ namespace CommonDSLib
             foreach (DataRow dr in dt.Rows)
             {
                 m_log.Debug4("Outputing Itrum Report");
-                List<DSQueue> ar = print.outputReportIntrim(Convert.ToInt32(dr["o_sid"]), email, RReportType.PRINT, null);
+                List<DSQueue> ar = print.outputReportIntrim(Convert.ToInt32(dr["o_sid"]), email, RReportType.EMAIL, null);
 
                 countTotal++;
                 //Ammount to process at one time.

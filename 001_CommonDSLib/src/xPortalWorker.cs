@@ -82,6 +82,9 @@ namespace CommonDSLib
                         if (thisHost != null && thisHost.host_Auto == true) //get or post result for 'AutoHost'!
                         {
                             xPortalClient xclient = clients.Find(c => c.ClientUid == client.dev_guid.Get());
+                            // A host with no portal client in the list has nothing to report to.
+                            if (xclient == null)
+                                continue;
                             // When WIAFinal is set, final reports run first. Interim reports run
                             // only if that call returns true, which fails only on a send error.
                             // Without WIAFinal, interim runs on its own.
@@ -172,6 +175,7 @@ namespace CommonDSLib
                     {
                         sids.Add(ExcludeInterimSids[i].sid);
                         ExcludeInterimSids.Remove(ExcludeInterimSids[i]);
+                        i--;
                     }
                 }
             }
@@ -260,6 +264,7 @@ namespace CommonDSLib
                     {
                         sids.Add(ExcludeFinalSids[i].sid);
                         ExcludeFinalSids.Remove(ExcludeFinalSids[i]);
+                        i--;
                     }
                 }
             }

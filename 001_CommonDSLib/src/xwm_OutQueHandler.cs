@@ -29,8 +29,8 @@ namespace CommonDSLib
             m_log = new Logger(this);
             m_params = m_params_;
             waitTimeout = timeout_;
-            // waitTimeout is in milliseconds, so the default of 100 logs as 0 seconds.
-            m_log.Info($"xwm Out Queue Handler Started, log_level = {m_params.ParamString(loglevel, "Max")}, Timeout (Sec) {(waitTimeout/1000).ToString()}");
+            // waitTimeout is in milliseconds, so the default of 100 logs as 0.1 seconds.
+            m_log.Info($"xwm Out Queue Handler Started, log_level = {m_params.ParamString(loglevel, "Max")}, Timeout (Sec) {(waitTimeout/1000.0).ToString()}");
             m_connector = connector_;
             vmMutex = mutex_;
 
@@ -55,7 +55,7 @@ namespace CommonDSLib
                     if (vmMutex.Value == null)
                     {
                         // Peek leaves the item at the head of the queue. If the client is unknown
-                        // or offline, the same item is tried again on the next pass.
+                        // or offline, the item goes to the back, to be tried again after the others.
                         WireMessageOut item = xClientDS.m_wireMsgOutQue.Peek();
                         byte[] buffer = item.xwm.Serialize();
                         PacketBuffer pb = new PacketBuffer(buffer, buffer.Length, false);
@@ -91,8 +91,11 @@ namespace CommonDSLib
                                 // Written after the row is marked, so that an engine's quick status
                                 // report is not overwritten by the mark.
                                 m_connector.AsyncWrite(ci.m_clientGuid, Guid.NewGuid(), pb);
+                                continue;
                             }
                         }
+                        xClientDS.m_wireMsgOutQue.Remove(item);
+                        xClientDS.m_wireMsgOutQue.Add(item);
                     }
                 }
             }

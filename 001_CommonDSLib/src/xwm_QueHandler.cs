@@ -39,9 +39,9 @@ namespace CommonDSLib
         {
             m_log = new xEngine.Framework.Logger(this);
             m_params = m_params_;
-            m_log.Info ($"xwm In Que Handler Started, log_level = {m_params.ParamString(loglevel, @"Max")}, Timeout (Sec) {waitTimeout/1000}");
-            dsqh = new DSQueueHelper();
             waitTimeout = timeout_;
+            m_log.Info ($"xwm In Que Handler Started, log_level = {m_params.ParamString(loglevel, @"Max")}, Timeout (Sec) {waitTimeout/1000.0}");
+            dsqh = new DSQueueHelper();
             db_log.logTo = xLogger.logOutput.file;
             inProcess = false;
         }
@@ -49,7 +49,7 @@ namespace CommonDSLib
         {
             while (true)
             {
-                if (exitEvent_.WaitOne(waitTimeout))
+                if (exitEvent_.WaitOne(waitTimeout) || _shouldStop.WaitOne(0))
                 {
                     break;
                 }
@@ -95,6 +95,7 @@ namespace CommonDSLib
             catch (Exception err)
             {
                 m_log.Error($"Error Processing Wire Message: {msg.xwm.GetType().AssemblyQualifiedName}\n{err.Message}\n{err.StackTrace}\n");
+                xClientDS.m_wireMsgInQue.Remove(msg);
             }
         }
 
@@ -517,7 +518,7 @@ namespace CommonDSLib
                 if (isQCCup(pat, thisInst))
                 {
                     m_log.Debug4("Processing QC Cup");
-                    writeDsQueue(processQC(pat, thisInst));
+                    writeDsQueue(processQC(pat, thisInst) && dsq.dsq_status != DSQStatus.RequiresAction);
                 }
                 else
                 {
@@ -562,9 +563,14 @@ namespace CommonDSLib
                             xAstmOrder ord_ = null;
 
                             m_log.Debug4("Sample record Locked, processing Matched Sample");
-                            processMatched(cup, (int)cup.cup_sid.Get(), pat, ord_, thisInst);
-
-                            lockerhelper.releaseLock(locker);
+                            try
+                            {
+                                processMatched(cup, (int)cup.cup_sid.Get(), pat, ord_, thisInst);
+                            }
+                            finally
+                            {
+                                lockerhelper.releaseLock(locker);
+                            }
                         }
                         else
                         {
@@ -573,7 +579,8 @@ namespace CommonDSLib
                     }
                 }
             }
-            writeDsQueue(true);
+            // A QC cup that failed has already written the entry as requiring action, and it stays so.
+            writeDsQueue(dsq.dsq_status != DSQStatus.RequiresAction);
             return true;
         }
 
@@ -682,7 +689,6 @@ namespace CommonDSLib
                                             {
                                                 TestHelper testhelper = new TestHelper();
                                                 thisResult.resultdata.r_raw.Set("CNC");
-                                                thisResult.resultdata.r_raw.Set(calc.result);
                                                 thisResult.resultdata.r_status.Set("S");
                                                 thisResult.resultdata.status = eStatus.add;
                                                 thisResult.resultdata.r_dtresultin.Set(DateTime.Now);
@@ -1078,7 +1084,7 @@ namespace CommonDSLib
                 string cupid = order.f03_SpecimenIds[0];
                 if (cupid.Length < 9)
                     cupid = cupid.PadRight(9, ' ');
-                string tweakedCupID = System.DateTime.Now.ToString("MMddhhmmss") + cupid.Substring(0, 9).Trim();
+                string tweakedCupID = System.DateTime.Now.ToString("MMddHHmmss") + cupid.Substring(0, 9).Trim();
                 order.f03_SpecimenIds[0] = tweakedCupID;
             }
             return true;
@@ -1161,7 +1167,8 @@ namespace CommonDSLib
             {
                 localCresult.cr_resflag.Set("I");
                 localCresult.resultdata.r_refflag.Set("I");
-                localCresult.resultdata.r_comment.Set(localCresult.resultdata.r_comment.Get()+"\n"+res.Comments[0].f04c2_CommentText);
+                if (res.Comments.Count > 0)
+                    localCresult.resultdata.r_comment.Set(localCresult.resultdata.r_comment.Get()+"\n"+res.Comments[0].f04c2_CommentText);
             }
             else
             {

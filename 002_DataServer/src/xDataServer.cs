@@ -120,6 +120,7 @@ public partial class xDataServer : ServiceBase, IProvideLoggerContext, IServerSo
    public xDataServer(string[] args_, CommandLineOptions opts_, bool fService_)
    {
       m_opts = opts_;
+      InitializeComponent();
       if (fService_)
       {
          m_log = new Logger(this);
@@ -391,9 +392,9 @@ public partial class xDataServer : ServiceBase, IProvideLoggerContext, IServerSo
          }
          catch (Exception except_)
          {
-            // A bind failure is only logged. The connector is still handed to xClientDS and the
-            // out-queue worker, and every worker still starts.
+            // A bind failure ends the process, as the other fatal start errors do.
             m_log.Error("Error opening Server Socket on port " + readxml.dsPort + "\\" + except_.Message);
+            System.Environment.Exit(1);
          }
 
          // Initialize DataServer Client
@@ -541,7 +542,7 @@ public partial class xDataServer : ServiceBase, IProvideLoggerContext, IServerSo
          }
 
          // start the Host thread
-         period = this.m_params.ParamInt("fax_period", "5000");
+         period = this.m_params.ParamInt("host_period", "5000");
          if (period > 0)
          {
             m_log.Info("Starting Host Thread, Period: " + period.ToString());

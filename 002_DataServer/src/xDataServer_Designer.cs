@@ -21,7 +21,7 @@ namespace DataServer
       private void InitializeComponent()
       {
          components = new System.ComponentModel.Container();
-         this.ServiceName = "xEngine";
+         this.ServiceName = "xDataServer";
       }
 
    }
