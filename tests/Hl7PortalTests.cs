@@ -121,6 +121,9 @@ namespace Tests
       public void PortalWorkerSendsFinalAndInterimReports()
       {
          Seed();
+         // An automatic host read first that has no portal client is passed over.
+         TestDb.Exec("INSERT INTO devices (dev_id, dev_guid, dev_name, dev_type) VALUES (4,@p0,'other',@p1)", Guid.NewGuid().ToString("B"), (int)kvDeviceType.DT_Host);
+         TestDb.Exec("INSERT INTO hosts (host_devid, host_Auto, host_attributes, host_dt) VALUES (4,1,3,'2000-01-01')");
          var wpds = new TcpListener(IPAddress.Loopback, 0);
          wpds.Start();
          GlobalData.Instance.xWpDsClient = Client(((IPEndPoint)wpds.LocalEndpoint).Port);

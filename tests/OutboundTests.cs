@@ -53,10 +53,10 @@ namespace Tests
          return d;
       }
 
-      private static DSQueue Row(xDevice d, DSQMessageType type, DSQStatus status = DSQStatus.hold, int dstryDays = 0)
+      private static DSQueue Row(xDevice d, DSQMessageType type, DSQStatus status = DSQStatus.hold, int dstryDays = 0, DSQDataType data = DSQDataType.xWire)
       {
          var xwm = new xwmOrder { MessageUid = Guid.NewGuid(), BinaryBlob = Encoding.UTF8.GetBytes("H|\\^&") };
-         var q = new DSQueue { dsq_status = status, dsq_type = DSQDirection.out_, dsq_messagetype = type, dsq_datatype = DSQDataType.xWire, dsq_data = (byte[])xwm };
+         var q = new DSQueue { dsq_status = status, dsq_type = DSQDirection.out_, dsq_messagetype = type, dsq_datatype = data, dsq_data = (byte[])xwm };
          q.dsq_uid.Set(xwm.MessageUid.ToString("B"));
          q.dsq_destdevice.Set(d.dev_guid.Get());
          q.dsq_dtdstry.Set(DateTime.Now.AddDays(dstryDays));
@@ -85,13 +85,26 @@ namespace Tests
       public void NewAndValidationFaxesAreSentAndQueued()
       {
          LogIn();
+         var other = Guid.NewGuid();
+         var res = Guid.NewGuid();
+         xClientDS.Open(res, m_log);
+         xClientDS.GetClientInfoByResource(res).gGuid = other;
+         // Each fax goes to the engine of its own device; one whose engine is not logged in waits.
+         var away = Device(kvDeviceType.hl7_notify, Guid.NewGuid());
          var d = Device(kvDeviceType.hl7_notify, m_engine);
-         foreach (var status in new[] { "new", "Validation" })
-            DbMap.Insert(new faxque { fax_destdevice = d.dev_guid.Get(), fax_messageUid = Guid.NewGuid().ToString("B"), fax_phone = "5551234", fax_status = status, fax_data = new byte[] { 1 } }, "faxque", "fax_id");
-         TestDb.RunUntil(Handler().callBack, () => new faxque().ReadAll("Queued", new DSQueueLimit { limit = 5 }, true).Count == 2);
-         Assert.Equal(2, new faxque().ReadAll("Queued", new DSQueueLimit { limit = 5 }, true).Count(f => f.fax_message == "Queued"));
+         var theirs = Device(kvDeviceType.hl7_notify, other);
+         foreach (var (dev, status) in new[] { (away, "new"), (d, "new"), (theirs, "new"), (away, "Validation"), (d, "Validation") })
+            DbMap.Insert(new faxque { fax_destdevice = dev.dev_guid.Get(), fax_messageUid = Guid.NewGuid().ToString("B"), fax_phone = "5551234", fax_status = status, fax_data = new byte[] { 1 } }, "faxque", "fax_id");
+         TestDb.RunUntil(Handler().callBack, () => new faxque().ReadAll("Queued", new DSQueueLimit { limit = 9 }, true).Count == 3);
+         Assert.Equal(3, new faxque().ReadAll("Queued", new DSQueueLimit { limit = 9 }, true).Count(f => f.fax_message == "Queued"));
+         Assert.Single(new faxque().ReadAll("new", new DSQueueLimit { limit = 9 }, true));
+         Assert.Single(new faxque().ReadAll("Validation", new DSQueueLimit { limit = 9 }, true));
          var fax = Assert.IsType<xwmFax>(xClientDS.m_wireMsgOutQue.Peek().xwm);
          Assert.Equal("5551234", fax.PhoneNumber.PhoneNumber);
+         var sent = new System.Collections.Generic.List<string>();
+         for (WireMessageOut item; (item = xClientDS.m_wireMsgOutQue.Peek()) != null; xClientDS.m_wireMsgOutQue.Remove(item))
+            sent.Add($"{item.m_xEngine:B} {item.xwm.SourceDeviceUid:B}");
+         Assert.Equal(new[] { $"{m_engine:B} {d.dev_guid}", $"{other:B} {theirs.dev_guid}", $"{m_engine:B} {d.dev_guid}" }, sent);
       }
 
       [Fact]
@@ -108,6 +121,10 @@ namespace Tests
       public void RowsThatCannotGoAreNotedAndSteppedPast()
       {
          LogIn();
+         var notWire = Row(Device(kvDeviceType.astm, m_engine), DSQMessageType.Cup, data: DSQDataType.HL7_Next);
+         var ghost = new xDevice();
+         ghost.dev_guid.Set(Guid.NewGuid().ToString("B"));
+         var noDevice = Row(ghost, DSQMessageType.Cup);
          var parentOut = Row(Device(kvDeviceType.astm, Guid.NewGuid()), DSQMessageType.Cup);
          var notRegistered = Row(Device(kvDeviceType.astm, m_engine, registered: false), DSQMessageType.Cup);
          var unknown = Row(Device(kvDeviceType.astm, m_engine), DSQMessageType.resultsin);
@@ -116,6 +133,8 @@ namespace Tests
          Assert.Equal("Device Parent not logged in", Read(parentOut).dsq_exceptions.Get());
          Assert.Equal("Device not registered", Read(notRegistered).dsq_exceptions.Get());
          Assert.Equal(DSQStatus.hold, Read(notRegistered).dsq_status);
+         Assert.Equal(DSQStatus.hold, Read(notWire).dsq_status);
+         Assert.Equal("Device not found", Read(noDevice).dsq_exceptions.Get());
          Assert.True(xClientDS.m_wireMsgOutQue.isEmpty);
       }
 

@@ -94,6 +94,16 @@ namespace Tests
       }
 
       [Fact]
+      public void EmailWorker_SendsTheInterimReportAsAnEmail()
+      {
+         Seed(kvDeviceType.unknown, "doc@lab.test", "U", true);
+         TestDb.Exec("INSERT INTO email (email_devid, email_auto, email_attributes, email_dt) VALUES (1,1,2,'2000-01-01')");
+         TestDb.RunUntil(new EmailWorker(new xParamDictionary(), 50)._EmailWorker, () => Count("SELECT COUNT(*) FROM dsqueue") > 0);
+         var q = DbMap.QueryOne<DSQueue>("SELECT * FROM dsqueue");
+         Assert.Contains("INTERIM REPORT (EMAIL)", Encoding.UTF8.GetString(q.dsq_data));
+      }
+
+      [Fact]
       public void Mailer_ServerDown_LeavesRowRequiresAction()
       {
          TestDb.Reset();

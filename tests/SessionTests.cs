@@ -145,6 +145,37 @@ namespace Tests
       }
 
       [Fact]
+      public void A_message_for_an_engine_not_logged_in_does_not_hold_up_the_others()
+      {
+         xClientDS.m_wireMsgOutQue.Add(new WireMessageOut(new xClientInfo { gGuid = Guid.NewGuid() }, new xwmStatus()));
+         using (var tcp = new TcpClient("127.0.0.1", m_port))
+         {
+            var frame = Frame(new xwmLogin { SendingEntityName = "Eng1", fWantAck = true }, m_engine);
+            tcp.GetStream().Write(frame, 0, frame.Length);
+            Until(() => tcp.Available > 0);
+            Assert.IsType<xwmStatus>(Receive(tcp.GetStream()));
+         }
+      }
+
+      [Fact]
+      public void A_message_the_in_queue_cannot_handle_is_dropped_and_later_ones_still_run()
+      {
+         var uid = Guid.NewGuid();
+         TestDb.Exec("INSERT INTO dsqueue (dsq_uid, dsq_status, dsq_exceptions) VALUES (@p0, @p1, '')", uid.ToString("B"), (int)DSQStatus.QueuedWaiting);
+         var astm = Device(kvDeviceType.astm);
+         using (var stream = LogIn(astm))
+         {
+            var bytes = Frame(new xwmStatus(), m_engine).Concat(Frame(new xwmWebPortalReport(), m_engine))
+               .Concat(Frame(new xwmStatusReport { RefMessageUid = uid, StatusCode = kvStatusCode.Info, SourceDeviceUid = astm.DeviceUid }, m_engine)).ToArray();
+            stream.Write(bytes, 0, bytes.Length);
+            Until(() => Convert.ToInt32(TestDb.Query("SELECT dsq_status FROM dsqueue").Rows[0][0]) == (int)DSQStatus.completed);
+         }
+         var log = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "TorsaLor", "xDataServer", "QueueHandler.log");
+         using (var s = new System.IO.FileStream(log, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite))
+            Assert.Contains("Processing WebPortal Report: " + m_engine, new System.IO.StreamReader(s).ReadToEnd());
+      }
+
+      [Fact]
       public void Silent_client_goes_offline()
       {
          var client = new xClientInfo { heartBeat = 500 };

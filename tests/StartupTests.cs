@@ -78,10 +78,15 @@ namespace Tests
          TestDb.Exec("INSERT INTO dsqueue (dsq_uid, dsq_status) VALUES (@p0, @p1)", Guid.NewGuid().ToString("B"), (int)xLabShared.DSQStatus.Processing);
          var port = FreePort();
          WriteSettings(port);
+         // The host worker has a period of its own: no fax period stops it.
+         File.WriteAllText(Settings, File.ReadAllText(Settings).Replace("<fax_period>200", "<fax_period>0"));
          File.WriteAllText(AppId, Guid.NewGuid().ToString("B"));
+         File.WriteAllText(Path.Combine(Dir, "DataServer.log"), string.Empty);
 
          var ds = Start();
          Assert.True(Accepts(port));
+         Assert.Contains("Faxing Thread skipped.", Log());
+         Assert.Contains("Starting Host Thread, Period: 5000", Log());
          Assert.Equal((int)xLabShared.DSQStatus.completed, Convert.ToInt32(TestDb.Query("SELECT dsq_status FROM dsqueue").Rows[0][0]));
          Assert.Contains("dsport - " + port, Log());
 

@@ -131,6 +131,12 @@ namespace CommonDSLib
                     }
 
                     thisDevice = dh.readDeviceByGuid(rtVal.dsq_destdevice.Get());
+                    if (thisDevice == null)
+                    {
+                        dsqh.addDsqExceptionNoRepete(rtVal, "Device not found", rtVal.dsq_status);
+                        dsql.offset++;
+                        continue;
+                    }
                     Guid ppGuid;
                     // A parent value that does not parse leaves Guid.Empty, so the lookup returns
                     // whatever GetClientInfo gives for that key.
