@@ -30,7 +30,7 @@ namespace Tests
          var x = readXML.Instance;
          x.server = "localhost"; x.port = "3306"; x.user = "xds"; x.password = "xds"; x.database = "";
          var name = Environment.GetEnvironmentVariable("XDS_TEST_DB") ?? "xdstest";
-         var schema = File.ReadAllText(Path.Combine(Root, "002_DataServer", "xDataServer.sql"));
+         var schema = File.ReadAllText(Path.Combine(Root, "DataServer", "xDataServer.sql"));
          var db = new MySQLHelper();
          try
          {
