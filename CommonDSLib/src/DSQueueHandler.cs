@@ -381,8 +381,8 @@ namespace CommonDSLib
             Guid ppGuid;
 
             DSQueueLimit dsqLimit = new DSQueueLimit() { offset = 0, limit = 5 };      //limit is 5 may increse if we have main thread loving speeds and multiple DS's!
-            faxque frm = new faxque();
-            List<faxque> que = frm.ReadAll("Validation", dsqLimit, true);
+            faxque faxq = new faxque();
+            List<faxque> que = faxq.ReadAll("Validation", dsqLimit, true);
 
             if (que.Count == 0)
                 return;

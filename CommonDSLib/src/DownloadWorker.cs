@@ -120,13 +120,13 @@ namespace CommonDSLib
                 if (dbhelper != null)
                     dbhelper.Disconnect(); 
             }
-            PatientHelper bh = new PatientHelper();
+            PatientHelper ph = new PatientHelper();
             m_log.Debug4("Checking " + dtReturn.Rows.Count.ToString() + " Cups");
             foreach (DataRow dr in dtReturn.Rows)
             {
                 if (dr["cup_idx"] != null)
                 {
-                    listOfCups.Add(bh.readCup(System.Convert.ToInt32(dr["cup_idx"])));
+                    listOfCups.Add(ph.readCup(System.Convert.ToInt32(dr["cup_idx"])));
                     m_log.Debug4("Adding Cup ID " + System.Convert.ToInt32(dr["cup_idx"]).ToString() + " to Download List");
                 }
             }

@@ -325,7 +325,7 @@ namespace CommonDSLib
         /// device whose so_dt equals DateTime.MinValue. It ignores samples collected before
         /// midnight of host_dt.
         /// </summary>
-        private string getFinalQuery(Host device, int? locId_ , PrintReportOut rpo)
+        private string getFinalQuery(Host thisHost, int? locId_ , PrintReportOut rpo)
         {
             int host_attributes = 0;
             int host_devid = -1;
@@ -334,12 +334,12 @@ namespace CommonDSLib
             List<xLocation> locList = new List<xLocation>();
             PatientHelper ph = new PatientHelper();
 
-            host_attributes = device.host_attributes.Get().Value;
-            host_devid = device.host_devid.Get().Value;
-            host_dt = device.host_dt.Get().ToString("yyyy-MM-dd 00:00:00");
+            host_attributes = thisHost.host_attributes.Get().Value;
+            host_devid = thisHost.host_devid.Get().Value;
+            host_dt = thisHost.host_dt.Get().ToString("yyyy-MM-dd 00:00:00");
 
-            docList = device.docList;
-            locList = device.locList;
+            docList = thisHost.docList;
+            locList = thisHost.locList;
 
             // Review filtering here comes from rpo, not from the reviewRequired field set in the
             // constructor.
@@ -375,7 +375,7 @@ AND s_orderlocation = {3}
         /// row for the device must have oo_dt equal to DateTime.MinValue, with the same date and
         /// location limits as the final query.
         /// </summary>
-        private string getInterimQuery(Host device, int? locId_, PrintReportOut rpo)
+        private string getInterimQuery(Host thisHost, int? locId_, PrintReportOut rpo)
         {
             int host_attributes = 0;
             int host_devid = -1;
@@ -384,12 +384,12 @@ AND s_orderlocation = {3}
             List<xLocation> locList = new List<xLocation>();
             PatientHelper ph = new PatientHelper();
 
-            host_attributes = device.host_attributes.Get().Value;
-            host_devid = device.host_devid.Get().Value;
-            host_dt = device.host_dt.Get().ToString("yyyy-MM-dd 00:00:00");
+            host_attributes = thisHost.host_attributes.Get().Value;
+            host_devid = thisHost.host_devid.Get().Value;
+            host_dt = thisHost.host_dt.Get().ToString("yyyy-MM-dd 00:00:00");
 
-            docList = device.docList;
-            locList = device.locList;
+            docList = thisHost.docList;
+            locList = thisHost.locList;
 
             bool reviewRequired = rpo.getReviewRequired();
 

@@ -346,8 +346,8 @@ public partial class xDataServer : ServiceBase, IProvideLoggerContext, IServerSo
          m_WebParams = paramSysHelper.readParamSys("web_portal");
          if (m_WebParams.ParamBool("web_portal", "false"))
          {
-            var wpds      = new xDataServerHelper();
-            var xds       = wpds.readxDataServers();
+            var xdsHelper = new xDataServerHelper();
+            var xds       = xdsHelper.readxDataServers();
             // The name match ignores case, so "wpds" also matches.
             var foundWpDs = xds.ListOfDataServers.Find(d => d.xds_name.Get().ToUpper() == "WPDS");
 
@@ -546,8 +546,8 @@ public partial class xDataServer : ServiceBase, IProvideLoggerContext, IServerSo
          if (period > 0)
          {
             m_log.Info("Starting Host Thread, Period: " + period.ToString());
-            var faxer = new HostWorker(m_params, period);
-            m_ThreadHosts = ThreadProcImpl.CreateThread(faxer._HostWorker);
+            var hostWorker = new HostWorker(m_params, period);
+            m_ThreadHosts = ThreadProcImpl.CreateThread(hostWorker._HostWorker);
          }
          else
          {
@@ -598,8 +598,8 @@ public partial class xDataServer : ServiceBase, IProvideLoggerContext, IServerSo
    /// </summary>
    private void readParameters()
    {
-      string windir = System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData);
-      string fp = string.Format("{0}\\{1}\\{2}", windir, COMPANYNAME, PRODUCTNAME);
+      string appdata = System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData);
+      string fp = string.Format("{0}\\{1}\\{2}", appdata, COMPANYNAME, PRODUCTNAME);
       string filename = string.Format("{0}\\{1}", fp, "xDataServer.xml");
 
       XElement doc = XElement.Load(filename);
