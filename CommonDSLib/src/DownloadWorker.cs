@@ -72,7 +72,7 @@ namespace CommonDSLib
                             catch (Exception e)
                             {
                                 m_log.Error("Exception in DownloadWorker");
-                                m_log.Error(e.Message.ToString());
+                                m_log.Error(e.Message);
                             }
                         }
                     }
@@ -104,14 +104,13 @@ namespace CommonDSLib
             try
             {
                 dbhelper = new MySQLHelper();
-                dtReturn = new DataTable();
                 dtReturn = dbhelper.dtQuery(qry);
             }
             catch (Exception e)
             {
                 m_log.Error("Exception: in Download Worker");
-                m_log.Error(e.Message.ToString());
-                logger.logEvnt(xLogger.ErrorType.error, "Download_Worker", e.Message.ToString());
+                m_log.Error(e.Message);
+                logger.logEvnt(xLogger.ErrorType.error, "Download_Worker", e.Message);
                 return (int)ResultStatus.LabErrException;
             }
             finally

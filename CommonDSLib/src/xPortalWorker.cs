@@ -58,8 +58,7 @@ namespace CommonDSLib
         {
             while (true)
             {
-                var doExit = exitEvent_.WaitOne(Timeout);
-                if (doExit)
+                if (exitEvent_.WaitOne(Timeout))
                     return;
 
                 xPortalHelper xph = new xPortalHelper();

@@ -44,8 +44,7 @@ namespace CommonDSLib
 
             while (true)
             {
-                var doExit = exitEvent_.WaitOne(waitTimeout);
-                if (doExit)
+                if (exitEvent_.WaitOne(waitTimeout))
                     break;
 
                 if (!xClientDS.m_wireMsgOutQue.isEmpty)

@@ -223,7 +223,6 @@ namespace CommonDSLib
                 RefMessageUid = gRef,
                 StatusCode = kvStatusCode.Info,
             };
-            var xb = (byte[])xwmStatus;
             m_log.Debug3($"Sending Ack to Client Guid: {client_.m_clientGuid}");
             m_log.Debug3($"MessageUID: {xwmStatus.MessageUid.ToString()}");
             m_log.Debug3($"SendingEntityUid: {xwmStatus.SendingEntityUid.ToString()}");
@@ -430,8 +429,7 @@ namespace CommonDSLib
             DSQueue q_entry = new DSQueue();
             q_entry.dsq_status = DSQStatus.hold; q_entry.dsq_type = DSQDirection.out_; q_entry.dsq_messagetype = type_;
             q_entry.dsq_dtadd.Set(DateTime.Now); q_entry.dsq_dtdstry.Set(q_entry.dsq_dtadd.Get()); q_entry.dsq_datatype = DSQDataType.wirepatient;
-            var xb = (byte []) xwm;
-            q_entry.dsq_data = xb;
+            q_entry.dsq_data = (byte[])xwm;
             q_entry.dsq_sourceUID.Set(xwm.SendingEntityUid.ToString());
             q_entry.dsq_sourcedevice.Set(xwm.SourceDeviceUid.ToString());
             return q_entry;
@@ -1022,8 +1020,7 @@ namespace CommonDSLib
                             qcr.qccr_sd.Set(sd);
                             qcr.qccr_sd.Set(Truncate(qcr.qccr_sd.Get(), 10));           // workaround for the "sd = 1.0000000000000001E-08"
                             var vio = QAhelper.getViolationWG(qccup.qcc_qcmid.Get(), qccup.qcc_instid.Get(), Convert.ToInt32(qcr.qccr_rsid.Get()), mean, sd);
-                            string[] aa = vio.ToArray();
-                            violations= String.Join(",", aa); 
+                            violations= String.Join(",", vio);
                             qcr.qccr_wg.Set(violations);
                         }
                     }
@@ -1136,25 +1133,25 @@ namespace CommonDSLib
                     drs.r_status.Set(status);
                     break;
                 case ResultTypes.BMP:
-                    m_log.Info("BMP results not currently supported", new object[] { $"{thisInst.device.dev_name.Get()}:{itc[0].c04_TestCode}" });
+                    m_log.Info("BMP results not currently supported", $"{thisInst.device.dev_name.Get()}:{itc[0].c04_TestCode}");
                     break;
                 case ResultTypes.Calculated:
-                    m_log.Info("Results Received are for a Calculated Result", new object[] { $"{thisInst.device.dev_name.Get()}:{itc[0].c04_TestCode}" });
+                    m_log.Info("Results Received are for a Calculated Result", $"{thisInst.device.dev_name.Get()}:{itc[0].c04_TestCode}");
                     break;
                 case ResultTypes.Dicom:
-                    m_log.Info("Dicom results not currently supported", new object[] { $"{thisInst.device.dev_name.Get()}:{itc[0].c04_TestCode}" }); ;
+                    m_log.Info("Dicom results not currently supported", $"{thisInst.device.dev_name.Get()}:{itc[0].c04_TestCode}");
                     break;
                 case ResultTypes.Jpg:
-                    m_log.Info("Jpg results not currently supported", new object[] { $"{thisInst.device.dev_name.Get()}:{itc[0].c04_TestCode}" }); ;
+                    m_log.Info("Jpg results not currently supported", $"{thisInst.device.dev_name.Get()}:{itc[0].c04_TestCode}");
                     break;
                 case ResultTypes.PDF:
-                    m_log.Info("PDF results not currently supported", new object[] { $"{thisInst.device.dev_name.Get()}:{itc[0].c04_TestCode}" }); ;
+                    m_log.Info("PDF results not currently supported", $"{thisInst.device.dev_name.Get()}:{itc[0].c04_TestCode}");
                     break;
                 case ResultTypes.Test:
-                    m_log.Info("Test results not currently supported", new object[] { $"{thisInst.device.dev_name.Get()}:{itc[0].c04_TestCode}" }); ;
+                    m_log.Info("Test results not currently supported", $"{thisInst.device.dev_name.Get()}:{itc[0].c04_TestCode}");
                     break;
                 case ResultTypes.Tiff:
-                    m_log.Info("Tif results not currently supported",new object[] { $"{thisInst.device.dev_name.Get()}:{itc[0].c04_TestCode}" }); ;
+                    m_log.Info("Tif results not currently supported", $"{thisInst.device.dev_name.Get()}:{itc[0].c04_TestCode}");
                     break;
             }
             if (localCresult.resultdata.status != eStatus.edit)

@@ -890,7 +890,7 @@ public partial class xDataServer : ServiceBase, IProvideLoggerContext, IServerSo
       }
       else
       {
-         var ServicesToRun = new xDataServer(args_, opts, true) as ServiceBase;
+         var ServicesToRun = new xDataServer(args_, opts, true);
          ServiceBase.Run(ServicesToRun);
       }
    }
