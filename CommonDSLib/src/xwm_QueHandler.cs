@@ -729,7 +729,7 @@ namespace CommonDSLib
                                         }
                                     }
                                 }
-                                var cr2delete = otherCup.crlist.Find(cr => (cr.status != eStatus.delete) && (cr.rs_type.Get() != 3));
+                                var cr2delete = otherCup.crlist.Find(cr => (cr.status != eStatus.delete) && (cr.rs_type.Get() != (int)ResultTypes.Calculated));
                                 if (cr2delete == null)
                                     otherCup.status = eStatus.delete;
                             }
